@@ -1,0 +1,3 @@
+namespace Hex1b.Tokens;
+
+internal abstract record AnsiToken;

@@ -1,0 +1,3 @@
+namespace Hex1b.Tokens;
+
+internal sealed record PrivateModeToken(int Mode, bool Enable) : AnsiToken;
