@@ -39,6 +39,7 @@ internal sealed class ConsoleMouseModeState
     /// </summary>
     internal bool Observe(ReadOnlySpan<byte> data)
     {
+        var before = Tracking;
         _trackingChanged = false;
         foreach (var b in data)
         {
@@ -115,7 +116,7 @@ internal sealed class ConsoleMouseModeState
                     break;
             }
         }
-        return _trackingChanged;
+        return _trackingChanged && before != Tracking;
     }
 
     private void ApplyCsi()
@@ -131,8 +132,7 @@ internal sealed class ConsoleMouseModeState
         foreach (var token in Tokens.AnsiTokenizer.Tokenize("\x1b[" + _csi))
         {
             if (token is not Tokens.PrivateModeToken { Mode: var mode, Enable: var enable }) continue;
-            // Compare per mode so toggling a mode off and on in one sequence still reports no net
-            // change.
+            // Compare per mode; Observe then reports only a net change over the whole chunk.
             var previous = Tracking;
             switch (mode)
             {

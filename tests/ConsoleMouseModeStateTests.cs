@@ -25,6 +25,7 @@ public sealed class ConsoleMouseModeStateTests
         Assert.Equal(Input.TerminalMouseTracking.Any, state.Tracking);
         Assert.True(Observe(state, Csi + "?1003l"));
         Assert.Equal(Input.TerminalMouseTracking.Normal, state.Tracking);
+        Assert.False(Observe(state, Csi + "?1000l" + Csi + "?1000h"));
     }
 
     [Fact]
