@@ -68,7 +68,7 @@ internal sealed class ConsoleMouseModeState
                     };
                     // ESC c (full reset) clears all mouse modes as well as leaving the escape.
                     _csi.Clear();
-                    if (b == (byte)'c') Reset();
+                    if (b == 'c') Reset();
                     break;
                 case State.Csi or State.CsiIgnore:
                     if (b == 27)
